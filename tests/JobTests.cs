@@ -78,6 +78,15 @@ public class JobTests : IDisposable
         return result;
     }
 
+    // The 16 strings of an RT_STRING block: each a UTF-16 count, then its characters.
+    private static List<string> Strings(byte[] block)
+    {
+        var strings = new List<string>();
+        for (int at = 0; strings.Count < 16; at += 2 + 2 * BitConverter.ToUInt16(block, at))
+            strings.Add(Encoding.Unicode.GetString(block, at + 2, 2 * BitConverter.ToUInt16(block, at)));
+        return strings;
+    }
+
     [Fact]
     public void NoArgumentsPrintsTheNotice()
     {
@@ -154,5 +163,31 @@ public class JobTests : IDisposable
             : Run("NONE", target, "3.1.4.1");
         Assert.Contains("Interaction.MsgBox", run.Error);
         Assert.Equal(before, File.ReadAllBytes(target));
+    }
+
+    [Fact]
+    public void AddStrWritesTheLanguageFileIntoTheStringTable()
+    {
+        string language = Path.Combine(folder, "english.lng");
+        File.WriteAllLines(language, new[] { "[GENERAL SETTINGS]", "LangName: English", "LangID: 9", "SubLangID: 1", "FontName: Tahoma",
+            "FontSizeLevel: 2", "FontCharset: 0", "[TRANSLATIONS]", "// a comment line", "1=Next", "3=Back // a comment", "12=Finish" });
+        Assert.Equal(1, Run("ADDSTR", target, language, "5000").Code);
+        Dictionary<string, byte[]> resources = Resources(target);
+        List<string> block313 = Enumerable.Repeat("", 16).ToList(), block314 = Enumerable.Repeat("", 16).ToList();
+        block313[8] = "English;9;1;Tahoma;2;0;5000";
+        block313[9] = "Next";
+        block313[11] = "Back";
+        block314[4] = "Finish";
+        Assert.Equal(block313, Strings(resources["6/313/0"]));
+        Assert.Equal(block314, Strings(resources["6/314/0"]));
+        Assert.Equal("Program", FileVersionInfo.GetVersionInfo(target).ProductName);
+    }
+
+    [Fact]
+    public void AddStrFailsWithoutABox()
+    {
+        var run = Run("ADDSTR", target, Path.Combine(folder, "missing.lng"), "5000");
+        Assert.Equal(0, run.Code);
+        Assert.Equal("", run.Error);
     }
 }
