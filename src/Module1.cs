@@ -12,6 +12,8 @@ namespace SSEInt2
         {
             int result;
             string command = null;
+            string targetFile = null;
+            byte[] originalFile = null;
             try
             {
                 if (args.Length <= 0)
@@ -20,7 +22,6 @@ namespace SSEInt2
                     return 0;
                 }
                 command = args[0];
-                string targetFile = null;
                 string version = null;
                 int entryCount = 0;
                 bool rebuild = false;
@@ -37,7 +38,7 @@ namespace SSEInt2
                 // and then one "Key=Value" entry per line.
                 if (Operators.CompareString(Strings.Trim(command), "NONE", TextCompare: false) != 0 & Operators.CompareString(Strings.Trim(command), "ADDSTR", TextCompare: false) != 0)
                 {
-                    global::System.IO.StreamReader streamReader = global::System.IO.File.OpenText(command);
+                    using global::System.IO.StreamReader streamReader = global::System.IO.File.OpenText(command);
                     targetFile = Strings.Trim(streamReader.ReadLine());
                     line = Strings.Trim(streamReader.ReadLine());
                     rebuild = false;
@@ -205,7 +206,9 @@ namespace SSEInt2
                     }
                     // The old version tables are cleared and saved, then the file is reloaded, so
                     // the rebuilt resource starts with no earlier StringFileInfo or VarFileInfo
-                    // blocks.
+                    // blocks. The file is kept first, and the catch block puts it back if a later
+                    // step fails.
+                    originalFile = global::System.IO.File.ReadAllBytes(targetFile);
                     versionResource.Resources.Clear();
                     versionResource.SaveTo(targetFile);
                     versionResource.LoadFrom(targetFile);
@@ -238,6 +241,11 @@ namespace SSEInt2
                         for (int i = 1; i <= entryCount; i = checked(i + 1))
                         {
                             object equalsPos = Strings.InStr(entries[i], "=");
+                            // A blank line or a line without "=" is skipped.
+                            if (Operators.ConditionalCompareObjectEqual(equalsPos, 0, TextCompare: false))
+                            {
+                                continue;
+                            }
                             // Only the first "=" splits the entry, so the value may itself contain
                             // "=". For example, "Comments=a=b" gives the key "Comments" and the
                             // value "a=b".
@@ -276,6 +284,11 @@ namespace SSEInt2
                         for (int i = 1; i <= entryCount; i = checked(i + 1))
                         {
                             object equalsPos = Strings.InStr(entries[i], "=");
+                            // A blank line or a line without "=" is skipped.
+                            if (Operators.ConditionalCompareObjectEqual(equalsPos, 0, TextCompare: false))
+                            {
+                                continue;
+                            }
                             string key2 = Strings.Mid(entries[i], 1, global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(equalsPos, 1)));
                             string value2 = Strings.Mid(entries[i], global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.AddObject(equalsPos, 1)));
                             stringFileInfo2[key2] = value2;
@@ -288,6 +301,10 @@ namespace SSEInt2
             catch (global::System.Exception ex)
             {
                 ProjectData.SetProjectError(ex);
+                if (originalFile != null)
+                {
+                    global::System.IO.File.WriteAllBytes(targetFile, originalFile);
+                }
                 // For ADDSTR no dialog is shown. Every other command reports the error in a
                 // message box before returning 0.
                 if (Operators.CompareString(Strings.Trim(command), "ADDSTR", TextCompare: false) != 0)
