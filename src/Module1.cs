@@ -56,7 +56,7 @@ namespace SSEInt2
                         setLanguage = true;
                         // This cuts the text before the star. For "1033*", InStr gives 5 and
                         // Mid(line, 1, 4) gives "1033".
-                        line = Strings.Mid(line, 1, checked(global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(Strings.InStr(line, "*", CompareMethod.Binary), 1))));
+                        line = Strings.Mid(line, 1, Strings.InStr(line, "*", CompareMethod.Binary) - 1);
                     }
                     // Non-numeric or out-of-range text throws here, and the catch block turns that
                     // into a return value of 0.
@@ -157,37 +157,37 @@ namespace SSEInt2
                             // which is why Trim is needed. The header fields are joined with ";"
                             // and stored at baseId itself.
                             string header = langName + ";" + langId + ";" + subLangId + ";" + fontName + ";" + fontSizeLevel + ";" + fontCharset + ";" + Strings.Trim(Conversion.Str(baseId));
-                            ((Resource)stringResource).Name = new ResourceId((uint)StringResource.GetBlockId(baseId));
+                            stringResource.Name = new ResourceId(StringResource.GetBlockId(baseId));
                             // baseId must fit in 0..65535, or the checked cast throws.
                             stringResource[checked((ushort)baseId)] = header;
-                            ((Resource)stringResource).SaveTo(targetFile);
+                            stringResource.SaveTo(targetFile);
                             for (int i = 1; i <= translationCount; i = checked(i + 1))
                             {
-                                object equalsPos = Strings.InStr(translations[i], "=");
-                                object commentPos = Strings.InStr(translations[i], "//");
+                                int equalsPos = Strings.InStr(translations[i], "=");
+                                int commentPos = Strings.InStr(translations[i], "//");
                                 // A line is used only if it has "=" after its first character and
                                 // does not start with "//".
-                                if (global::Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectGreater(equalsPos, 1, TextCompare: false), Operators.CompareObjectNotEqual(commentPos, 1, TextCompare: false))))
+                                if (equalsPos > 1 & commentPos != 1)
                                 {
                                     // Val reads the number before "=". For example, with "12=Next"
                                     // and baseId 5000, the string id is 5012.
-                                    int offset = checked((int)global::System.Math.Round(Conversion.Val(Strings.Mid(translations[i], 1, global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(equalsPos, 1))))));
+                                    int offset = checked((int)global::System.Math.Round(Conversion.Val(Strings.Mid(translations[i], 1, equalsPos - 1))));
                                     string translation;
-                                    if (Operators.ConditionalCompareObjectGreater(commentPos, 1, TextCompare: false))
+                                    if (commentPos > 1)
                                     {
                                         // This removes a trailing "//" comment. For "3=Back // x",
                                         // equalsPos is 2 and commentPos is 8, so Mid(line, 3, 5)
                                         // gives "Back ", which Trim turns into "Back".
-                                        translation = Strings.Trim(Strings.Mid(translations[i], global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.AddObject(equalsPos, 1)), global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(Operators.SubtractObject(commentPos, equalsPos), 1))));
+                                        translation = Strings.Trim(Strings.Mid(translations[i], equalsPos + 1, commentPos - equalsPos - 1));
                                     }
                                     else
                                     {
-                                        translation = Strings.Trim(Strings.Mid(translations[i], global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.AddObject(equalsPos, 1))));
+                                        translation = Strings.Trim(Strings.Mid(translations[i], equalsPos + 1));
                                     }
                                     int stringId = checked(baseId + offset);
-                                    ((Resource)stringResource).Name = new ResourceId((uint)StringResource.GetBlockId(stringId));
+                                    stringResource.Name = new ResourceId(StringResource.GetBlockId(stringId));
                                     stringResource[checked((ushort)stringId)] = translation;
-                                    ((Resource)stringResource).SaveTo(targetFile);
+                                    stringResource.SaveTo(targetFile);
                                 }
                             }
                         }
@@ -240,17 +240,17 @@ namespace SSEInt2
                     {
                         for (int i = 1; i <= entryCount; i = checked(i + 1))
                         {
-                            object equalsPos = Strings.InStr(entries[i], "=");
+                            int equalsPos = Strings.InStr(entries[i], "=");
                             // A blank line or a line without "=" is skipped.
-                            if (Operators.ConditionalCompareObjectEqual(equalsPos, 0, TextCompare: false))
+                            if (equalsPos == 0)
                             {
                                 continue;
                             }
                             // Only the first "=" splits the entry, so the value may itself contain
                             // "=". For example, "Comments=a=b" gives the key "Comments" and the
                             // value "a=b".
-                            string key = Strings.Mid(entries[i], 1, global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(equalsPos, 1)));
-                            string value = Strings.Mid(entries[i], global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.AddObject(equalsPos, 1)));
+                            string key = Strings.Mid(entries[i], 1, equalsPos - 1);
+                            string value = Strings.Mid(entries[i], equalsPos + 1);
                             stringFileInfo[key] = value;
                         }
                     }
@@ -283,14 +283,14 @@ namespace SSEInt2
                     {
                         for (int i = 1; i <= entryCount; i = checked(i + 1))
                         {
-                            object equalsPos = Strings.InStr(entries[i], "=");
+                            int equalsPos = Strings.InStr(entries[i], "=");
                             // A blank line or a line without "=" is skipped.
-                            if (Operators.ConditionalCompareObjectEqual(equalsPos, 0, TextCompare: false))
+                            if (equalsPos == 0)
                             {
                                 continue;
                             }
-                            string key2 = Strings.Mid(entries[i], 1, global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.SubtractObject(equalsPos, 1)));
-                            string value2 = Strings.Mid(entries[i], global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Operators.AddObject(equalsPos, 1)));
+                            string key2 = Strings.Mid(entries[i], 1, equalsPos - 1);
+                            string value2 = Strings.Mid(entries[i], equalsPos + 1);
                             stringFileInfo2[key2] = value2;
                         }
                     }
@@ -309,7 +309,7 @@ namespace SSEInt2
                 // message box before returning 0.
                 if (Operators.CompareString(Strings.Trim(command), "ADDSTR", TextCompare: false) != 0)
                 {
-                    global::Microsoft.VisualBasic.Interaction.MsgBox((object)("SSEINT2 Error: " + Information.Err().Description));
+                    global::Microsoft.VisualBasic.Interaction.MsgBox("SSEINT2 Error: " + Information.Err().Description);
                 }
                 result = 0;
                 ProjectData.ClearProjectError();
