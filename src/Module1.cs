@@ -1,10 +1,12 @@
+using System;
+using System.IO;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using Vestris.ResourceLib;
 
 namespace SSEInt2
 {
-    [global::Microsoft.VisualBasic.CompilerServices.StandardModule]
+    [StandardModule]
     internal sealed class Module1
     {
         [System.STAThread]
@@ -31,14 +33,14 @@ namespace SSEInt2
                 string line;
                 // Entries are stored from index 1 upward and slot 0 stays unused, so the loops
                 // below run from 1 to entryCount.
-                global::System.String[] entries = new global::System.String[21];
+                string[] entries = new string[21];
                 // The first argument is matched case-sensitively after trimming. Anything other
                 // than NONE or ADDSTR is opened as a settings file, whose lines hold, in order:
                 // the target file, the rebuild flag, the language id, the code page, the version,
                 // and then one "Key=Value" entry per line.
                 if (Operators.CompareString(Strings.Trim(command), "NONE", TextCompare: false) != 0 & Operators.CompareString(Strings.Trim(command), "ADDSTR", TextCompare: false) != 0)
                 {
-                    using global::System.IO.StreamReader streamReader = global::System.IO.File.OpenText(command);
+                    using StreamReader streamReader = File.OpenText(command);
                     targetFile = Strings.Trim(streamReader.ReadLine());
                     line = Strings.Trim(streamReader.ReadLine());
                     rebuild = false;
@@ -60,9 +62,9 @@ namespace SSEInt2
                     }
                     // Non-numeric or out-of-range text throws here, and the catch block turns that
                     // into a return value of 0.
-                    languageId = global::System.Convert.ToUInt16(line);
+                    languageId = Convert.ToUInt16(line);
                     line = Strings.Trim(streamReader.ReadLine());
-                    codePage = global::System.Convert.ToUInt16(line);
+                    codePage = Convert.ToUInt16(line);
                     version = Strings.Trim(streamReader.ReadLine());
                     entryCount = 0;
                     while (!streamReader.EndOfStream)
@@ -84,19 +86,19 @@ namespace SSEInt2
                     {
                         targetFile = Strings.Trim(args[1]);
                         string languageFile = Strings.Trim(args[2]);
-                        int baseId = global::Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Strings.Trim(args[3]));
+                        int baseId = Conversions.ToInteger(Strings.Trim(args[3]));
                         string langName = null;
                         string langId = null;
                         string subLangId = null;
                         string fontName = null;
                         string fontSizeLevel = null;
                         string fontCharset = null;
-                        global::System.IO.StreamReader languageReader = global::System.IO.File.OpenText(languageFile);
+                        StreamReader languageReader = File.OpenText(languageFile);
                         bool inTranslations = false;
                         bool inGeneralSettings = false;
                         int translationCount = 0;
                         // Translation lines are also stored from index 1 upward.
-                        global::System.String[] translations = new global::System.String[1001];
+                        string[] translations = new string[1001];
                         while (!languageReader.EndOfStream)
                         {
                             line = Strings.Trim(languageReader.ReadLine());
@@ -171,7 +173,7 @@ namespace SSEInt2
                                 {
                                     // Val reads the number before "=". For example, with "12=Next"
                                     // and baseId 5000, the string id is 5012.
-                                    int offset = checked((int)global::System.Math.Round(Conversion.Val(Strings.Mid(translations[i], 1, equalsPos - 1))));
+                                    int offset = checked((int)Math.Round(Conversion.Val(Strings.Mid(translations[i], 1, equalsPos - 1))));
                                     string translation;
                                     if (commentPos > 1)
                                     {
@@ -208,7 +210,7 @@ namespace SSEInt2
                     // the rebuilt resource starts with no earlier StringFileInfo or VarFileInfo
                     // blocks. The file is kept first, and the catch block puts it back if a later
                     // step fails.
-                    originalFile = global::System.IO.File.ReadAllBytes(targetFile);
+                    originalFile = File.ReadAllBytes(targetFile);
                     versionResource.Resources.Clear();
                     versionResource.SaveTo(targetFile);
                     versionResource.LoadFrom(targetFile);
@@ -298,18 +300,18 @@ namespace SSEInt2
                 }
                 result = 1;
             }
-            catch (global::System.Exception ex)
+            catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
                 if (originalFile != null)
                 {
-                    global::System.IO.File.WriteAllBytes(targetFile, originalFile);
+                    File.WriteAllBytes(targetFile, originalFile);
                 }
                 // For ADDSTR no dialog is shown. Every other command reports the error in a
                 // message box before returning 0.
                 if (Operators.CompareString(Strings.Trim(command), "ADDSTR", TextCompare: false) != 0)
                 {
-                    global::Microsoft.VisualBasic.Interaction.MsgBox("SSEINT2 Error: " + Information.Err().Description);
+                    Interaction.MsgBox("SSEINT2 Error: " + Information.Err().Description);
                 }
                 result = 0;
                 ProjectData.ClearProjectError();
